@@ -36,9 +36,7 @@ namespace RestarterApp.Tests {
         [InlineData(false, "Manual")]
         public void UpdateOrMissingDllStartsScript(bool withDll, string reason)
         {
-            Install(Path.Combine(built, "start.sh"));
-            Install(Path.Combine(built, Consts.KioskAppDll));
-            Install(Path.Combine(built, "Galdelin.Kiosk.App.runtimeconfig.json"));
+            Install("start.sh", Consts.KioskAppDll, "Galdelin.Kiosk.App.runtimeconfig.json");
             StartKiosk(60, Layout(withDll), "0", reason);
 
             Assert.Equal($"Run script: {Consts.StartScriptPath}", WaitFor("Run "));
@@ -77,18 +75,21 @@ namespace RestarterApp.Tests {
             return Path.Combine(bin, "RestarterApp.dll");
         }
 
-        // Copies a file into the start script's folder unless one is already there.
-        private void Install(string file)
+        // Copies the built files into the start script's folder, each unless one is already there.
+        private void Install(params string[] files)
         {
             for (string? dir = Consts.AppFilesDirPath; dir != null && !Directory.Exists(dir); dir = Path.GetDirectoryName(dir))
                 installed.Insert(0, dir);
             Directory.CreateDirectory(Consts.AppFilesDirPath);
 
-            string target = Path.Combine(Consts.AppFilesDirPath, Path.GetFileName(file));
-            if (File.Exists(target))
-                return;
-            File.Copy(file, target);
-            installed.Add(target);
+            foreach (string file in files)
+            {
+                string target = Path.Combine(Consts.AppFilesDirPath, file);
+                if (File.Exists(target))
+                    continue;
+                File.Copy(Path.Combine(built, file), target);
+                installed.Add(target);
+            }
         }
 
         private void StartKiosk(int seconds, params string[] restarterArgs)
