@@ -26,7 +26,7 @@ namespace RestarterApp {
         public const string StartLinux = "start.sh";
         public const string StartWin = "start.cmd";
 
-        public static string StartSciptFile
+        public static string StartScriptFile
             => RuntimeInformation.IsOSPlatform(OSPlatform.Windows)
                 ? StartWin
                 : StartLinux;
@@ -43,7 +43,7 @@ namespace RestarterApp {
             => Path.Combine(AppDirPath, AppFilesDirName);
 
         public static string StartScriptPath
-            => Path.Combine(AppFilesDirPath, StartSciptFile);
+            => Path.Combine(AppFilesDirPath, StartScriptFile);
     }
 
     class Program {
