@@ -89,8 +89,7 @@ namespace RestarterApp {
 				// Other instances with that name keep running.
 				if (parentProcesses.Any(o => o.Id == parentProcessID && o.ProcessName == parentProcessName))
 				{
-					Process parentProc = Process.GetProcessById(parentProcessID);
-		            parentProc.Kill();
+					Process.GetProcessById(parentProcessID).Kill();
 
 					// Gives the killed process one second to exit before a new instance starts.
 					Thread.Sleep(TimeSpan.FromSeconds(1));
